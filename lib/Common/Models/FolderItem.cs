@@ -1,0 +1,8 @@
+namespace ImapBackupTool.Common.Models
+{
+    public class FolderItem
+    {
+        public string FullPath { get; set; }
+        public int EmailCount { get; set; }
+    }
+}
