@@ -85,6 +85,20 @@ namespace ImapBackupTool.UI.Views
             window?.NavigateViaTag("Home");
         }
 
+        /// <summary>
+        /// The dialog builds one backup per chosen account; the main window runs them as a queue
+        /// in the mode the settings name.
+        /// </summary>
+        private void BtnBackupMultiple_Click(object sender, RoutedEventArgs e)
+        {
+            var window = Window.GetWindow(this) as MainWindow;
+            if (window == null) return;
+
+            var dialog = new MultiAccountBackupDialog { Owner = window };
+            if (dialog.ShowDialog() == true)
+                window.NavigateToMultipleBackup(dialog.BackupParamsList);
+        }
+
         private async void BtnEditAccount_Click(object sender, RoutedEventArgs e)
         {
             if (!(sender is Button btn) || !(btn.Tag is string id)) return;

@@ -21,8 +21,9 @@ namespace ImapBackupTool.Tests.Support
             var root = Path.Combine(Path.GetTempPath(), "imapbackup-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(root);
             Environment.SetEnvironmentVariable("HOME", root);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
-            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(root, "Documents"));
+            // .NET answers an empty path for a folder that does not exist, so both are made.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Directory.CreateDirectory(Path.Combine(root, "Documents")).FullName);
         }
 
         public static string NewTempFolder()
