@@ -1,4 +1,5 @@
 using System;
+using ImapBackupTool.Common.Helpers;
 
 namespace ImapBackupTool.Common.Models
 {
@@ -14,8 +15,12 @@ namespace ImapBackupTool.Common.Models
         public int MaxDevices { get; set; }
         public int ActivationCount { get; set; }
 
-        /// <summary>True while the licence has not expired; a licence with no end date never expires.</summary>
+        /// <summary>
+        /// True while the licence has not expired and was made for this machine, so a licence file
+        /// copied from another machine does not count; a licence with no end date never expires.
+        /// </summary>
         public bool IsValid => !string.IsNullOrWhiteSpace(LicenseKey)
+            && string.Equals(MachineId, MachineIdentity.Current, StringComparison.OrdinalIgnoreCase)
             && (!ExpiresAt.HasValue || ExpiresAt.Value > DateTime.UtcNow);
     }
 }

@@ -1,9 +1,12 @@
-using System;
+using ImapBackupTool.Common.Helpers;
 
 namespace ImapBackupTool.Core.Licensing
 {
     public static class PurchaseLinks
     {
-        public static void OpenPurchaseWebsite() => throw new NotImplementedException();
+        public const string PurchaseUrl = "https://www.vendor.example/buy";
+
+        /// <summary>A failed launch is logged by AppLinks and not thrown, since the callers are click handlers.</summary>
+        public static void OpenPurchaseWebsite() => AppLinks.OpenUrl(PurchaseUrl);
     }
 }
