@@ -151,7 +151,9 @@ namespace ImapBackupTool.Core.Export
             var selected = options.SelectedFolderPaths ?? new List<string>();
             var folderOrder = selected.Count > 0
                 ? selected.Distinct().ToList()
-                : rows.Select(r => r.Folder).Distinct().OrderBy(f => f, StringComparer.Ordinal).ToList();
+                : rows.Select(r => r.Folder).Distinct()
+                    // Top folders first, so INBOX keeps its plain name when "Archive/INBOX" exists.
+                    .OrderBy(f => f.Count(c => c == '/')).ThenBy(f => f, StringComparer.Ordinal).ToList();
 
             return folderOrder
                 .Select(f => rows.Where(r => r.Folder == f)

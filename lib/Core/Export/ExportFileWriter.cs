@@ -15,6 +15,14 @@ namespace ImapBackupTool.Core.Export
     /// </summary>
     internal abstract class ExportFileWriter : IDisposable
     {
+        // Elements that start a new line in the text made from an HTML body.
+        private static readonly HashSet<HtmlTagId> BlockTags = new HashSet<HtmlTagId>
+        {
+            HtmlTagId.P, HtmlTagId.Div, HtmlTagId.TR, HtmlTagId.LI, HtmlTagId.Table, HtmlTagId.BlockQuote,
+            HtmlTagId.Pre, HtmlTagId.H1, HtmlTagId.H2, HtmlTagId.H3, HtmlTagId.H4, HtmlTagId.H5, HtmlTagId.H6,
+            HtmlTagId.UL, HtmlTagId.OL, HtmlTagId.HR
+        };
+
         public abstract void Add(byte[] raw, MimeMessage message);
 
         public virtual void Dispose() { }
@@ -67,13 +75,6 @@ namespace ImapBackupTool.Core.Export
             }
             return sb.ToString().Trim();
         }
-
-        private static readonly HashSet<HtmlTagId> BlockTags = new HashSet<HtmlTagId>
-        {
-            HtmlTagId.P, HtmlTagId.Div, HtmlTagId.TR, HtmlTagId.LI, HtmlTagId.Table, HtmlTagId.BlockQuote,
-            HtmlTagId.Pre, HtmlTagId.H1, HtmlTagId.H2, HtmlTagId.H3, HtmlTagId.H4, HtmlTagId.H5, HtmlTagId.H6,
-            HtmlTagId.UL, HtmlTagId.OL, HtmlTagId.HR
-        };
 
         internal static string AttachmentName(MimeEntity attachment)
         {

@@ -98,7 +98,7 @@ namespace ImapBackupTool.Core.Export
                 {
                     if (line[i] == ' ')
                         lastSpace = i;
-                    width += _widths[line[i]].Value;
+                    width += Width(line[i]).Value;
                     if (width > maxWidth)
                         break;
                     i++;
