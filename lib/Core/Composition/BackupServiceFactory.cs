@@ -1,4 +1,3 @@
-using System;
 using ImapBackupTool.Core.Services;
 using ImapBackupTool.Storage;
 
@@ -6,6 +5,7 @@ namespace ImapBackupTool.Core.Composition
 {
     public static class BackupServiceFactory
     {
-        public static BackupService Create(DatabaseService db, StorageService storage) => throw new NotImplementedException();
+        /// <summary>A backup service that stores through these two; the caller owns and disposes them.</summary>
+        public static BackupService Create(DatabaseService db, StorageService storage) => new BackupService(db, storage);
     }
 }
