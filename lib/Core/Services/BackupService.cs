@@ -149,6 +149,7 @@ namespace ImapBackupTool.Core.Services
 
                     foreach (var plan in plans)
                         await BackupFolderAsync(plan).ConfigureAwait(false);
+                    await client.DisconnectAsync(true, _token).ConfigureAwait(false);
 
                     var limited = plans.Any(p => p.LimitReached);
                     _progress?.Report(new BackupProgressInfo
@@ -161,8 +162,6 @@ namespace ImapBackupTool.Core.Services
                         StatusMessage = $"Backup finished: {Stored} new, {Skipped} skipped, {Errors.Count} errors.",
                         FreeLimitReached = limited
                     });
-
-                    await client.DisconnectAsync(true, _token).ConfigureAwait(false);
                 }
             }
 
