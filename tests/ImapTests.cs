@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using ImapBackupTool.Common.Helpers;
@@ -59,6 +61,46 @@ namespace ImapBackupTool.Tests
 
             ImapClientSettings.AllowInvalidSslCertificates = true;
             Assert.True((await service.TestAsync(user, DovecotServer.Password, DovecotServer.Host, port, true)).IsSuccess);
+        }
+
+        [Fact]
+        public async Task GetFoldersWithCounts_ListsSelectableFoldersInboxFirst()
+        {
+            var user = _server.CreateUser();
+            await _server.AppendAsync(user, "Work", DovecotServer.Message("w1", "b"), DovecotServer.Message("w2", "b"));
+            await _server.AppendAsync(user, "INBOX", DovecotServer.Message("i1", "b"));
+            // Created in one step, Dovecot lists "Parent" as \Noselect; MailKit only creates one level at a time.
+            CreateInOneStep(user, "Parent/Child");
+            using (var client = await _server.LoginAsync(user))
+            {
+                await (await client.GetFolderAsync("Parent/Child")).AppendAsync(new MailKit.AppendRequest(DovecotServer.Message("c1", "b")));
+                var all = await client.GetFoldersAsync(client.PersonalNamespaces[0]);
+                // Through LIST-EXTENDED, which MailKit uses, the same parent shows as \NonExistent.
+                Assert.Contains(all, f => f.FullName == "Parent"
+                    && (f.Attributes & (MailKit.FolderAttributes.NoSelect | MailKit.FolderAttributes.NonExistent)) != 0);
+            }
+
+            var result = await ImapClientWrapper.GetFoldersWithCountsAsync(
+                DovecotServer.Host, _server.ImapPort, false, user, DovecotServer.Password, CancellationToken.None);
+
+            Assert.True(result.IsSuccess, result.ErrorMessage);
+            Assert.Equal(new[] { "INBOX:1", "Parent/Child:1", "Work:2" },
+                result.Value.Select(f => f.FullPath + ":" + f.EmailCount));
+        }
+
+        private void CreateInOneStep(string user, string path)
+        {
+            using var tcp = new TcpClient(DovecotServer.Host, _server.ImapPort);
+            var reader = new StreamReader(tcp.GetStream());
+            var writer = new StreamWriter(tcp.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+            reader.ReadLine();
+            foreach (var command in new[] { $"a LOGIN {user} {DovecotServer.Password}", $"b CREATE {path}" })
+            {
+                writer.WriteLine(command);
+                string line;
+                do { line = reader.ReadLine(); } while (!line.StartsWith(command.Substring(0, 2)));
+                Assert.StartsWith(command.Substring(0, 2) + "OK", line);
+            }
         }
     }
 }

@@ -66,6 +66,9 @@ namespace ImapBackupTool.Tests.Support
         {
             var user = $"user{Interlocked.Increment(ref _userCount)}@test.local";
             File.AppendAllText(Path.Combine(_dir, "users"), $"{user}:{{PLAIN}}{Password}\n");
+            // Dovecot looks at the users file at most once a second; a login sooner is refused and
+            // MailKit only gets in on its next mechanism, seconds later.
+            Thread.Sleep(1100);
             return user;
         }
 
