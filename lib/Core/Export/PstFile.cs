@@ -35,7 +35,6 @@ namespace ImapBackupTool.Core.Export
         private readonly List<(ulong Bid, long Ib, int Cb)> _bbt = new List<(ulong, long, int)>();
         private readonly List<(uint Nid, ulong Data, ulong Sub, uint Parent)> _nbt = new List<(uint, ulong, ulong, uint)>();
         private readonly List<byte> _longestFree = new List<byte>();
-        private byte[] _amap = new byte[496];
         private long _interval;
         private long _pos;
         private long _amapFree;
@@ -176,7 +175,7 @@ namespace ImapBackupTool.Core.Export
         private ulong WriteDataTree(List<byte[]> chunks)
         {
             if (chunks.Count == 0)
-                return 0;
+                return WriteBlock(new byte[0], 0, false); // an empty stream still has its block
             if (chunks.Count == 1)
                 return WriteBlock(chunks[0], chunks[0].Length, false);
             var xblocks = new List<(ulong Bid, long Total)>();
@@ -303,53 +302,34 @@ namespace ImapBackupTool.Core.Export
                 StartInterval();
                 start = _pos;
             }
-            Mark(start, size);
             _pos = start + size;
             return start;
         }
 
         /// <summary>Reserves the interval's map pages: the AMap, then a PMap every 8 AMaps, an FMap
         /// every 496 AMaps past the header's 128, an FPMap every 3968 PMaps past the header's 1024.</summary>
-        private void StartInterval()
-        {
-            long start = FirstAMap + _interval * AMapSpan;
-            _amap = new byte[496];
-            _pos = start;
-            Mark(start, 512 * MapPages(_interval));
-            _pos = start + 512 * MapPages(_interval);
-        }
+        private void StartInterval() => _pos = FirstAMap + _interval * AMapSpan + 512 * MapPages(_interval);
 
         private static bool HasPMap(long i) => i % 8 == 0;
         private static bool HasFMap(long i) => i >= 128 && (i - 128) % 496 == 0;
         private static bool HasFPMap(long i) => i >= 8192 && (i - 8192) % (496 * 8 * 8) == 0;
         private static int MapPages(long i) => 1 + (HasPMap(i) ? 1 : 0) + (HasFMap(i) ? 1 : 0) + (HasFPMap(i) ? 1 : 0);
 
-        private void Mark(long start, int size)
-        {
-            long first = (start - (FirstAMap + _interval * AMapSpan)) / 64;
-            for (long u = first; u < first + size / 64; u++)
-                _amap[u / 8] |= (byte)(0x80 >> (int)(u % 8));
-        }
-
-        /// <summary>Writes the current interval's AMap (and PMap, FPMap), counting its free space for
-        /// the header and the FMaps.</summary>
+        /// <summary>
+        /// Writes the current interval's AMap (and PMap, FPMap). Space is only ever appended, so the
+        /// used part of an interval is its start up to the last allocation; it is marked in whole
+        /// 512-byte pages (an alignment gap or a partial last page counts as used), which keeps
+        /// every AMap byte 0x00 or 0xFF.
+        /// </summary>
         private void EndInterval()
         {
             long start = FirstAMap + _interval * AMapSpan;
-            int run = 0, longest = 0;
-            for (int u = 0; u < 496 * 8; u++)
-            {
-                if ((_amap[u / 8] & (0x80 >> (u % 8))) == 0)
-                {
-                    _amapFree += 64;
-                    longest = Math.Max(longest, ++run);
-                }
-                else
-                    run = 0;
-            }
-            _longestFree.Add((byte)Math.Min(255, longest));
+            int usedPages = (int)((_pos - start + 511) / 512);
             var page = new byte[512];
-            Array.Copy(_amap, page, 496);
+            for (int i = 0; i < usedPages; i++)
+                page[i] = 0xFF;
+            _amapFree += (496 - usedPages) * 512L;
+            _longestFree.Add((byte)Math.Min(255, (496 - usedPages) * 8));
             WritePage(start, page, 0x84, 0, (ulong)start);
             long at = start + 512;
             if (HasPMap(_interval))
