@@ -58,7 +58,7 @@ namespace ImapBackupTool.Core.Export
         private int _messages;
         private bool _finished;
 
-        /// <summary>Creates the file with the message store and its mandatory folders.</summary>
+        /// <summary>Creates the file; the message store and its mandatory folders follow on Dispose.</summary>
         public PstWriter(string path, bool isOst)
         {
             _file = new PstFile(path);
@@ -315,6 +315,7 @@ namespace ImapBackupTool.Core.Export
         }
     }
 
+    /// <summary>A folder under the top of the personal folders, with the contents-table rows of its messages.</summary>
     internal sealed class PstFolder
     {
         internal string Name;
