@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using ImapBackupTool.Common.Helpers;
 using ImapBackupTool.Common.Models;
 using ImapBackupTool.Core.Composition;
+using ImapBackupTool.Core.Export;
 using ImapBackupTool.Core.Licensing;
 using ImapBackupTool.Storage;
 using ImapBackupTool.Tests.Support;
@@ -64,6 +65,16 @@ namespace ImapBackupTool.Tests
             Assert.NotNull(job.CompletedAt);
             var latest = await _db.GetLatestBackupJobAsync(user);
             Assert.Equal((true, 2), (latest.SplitPst, latest.SplitSizeGb));
+
+            // Then the backup page exports what was stored, here to the default format, PST.
+            var exportOptions = new ExportOptions { AccountEmail = user, LayoutMode = ExportLayoutMode.OneFilePerExportFolder };
+            var export = await new ExportEngine(_storage, _db).ExportAsync(
+                user, ExportFormat.Pst, _destination, exportOptions, new Progress<ExportProgressInfo>(), CancellationToken.None);
+            Assert.True(export.IsSuccess, export.ErrorMessage);
+            var read = Directory.GetFiles(Path.Combine(_destination, user), "*.pst", SearchOption.AllDirectories)
+                .SelectMany(f => PstExportTests.ReadPst(f)).ToDictionary(p => p.Key, p => p.Value.Select(m => m.Subject));
+            Assert.Equal(new[] { "one", "two" }, read["INBOX"].OrderBy(s => s));
+            Assert.Equal(new[] { "three" }, read["Projects"]);
 
             // An empty selection means every folder; what is stored already is not fetched again.
             var again = await BackupServiceFactory.Create(_db, _storage).RunAsync(Options(user), DovecotServer.Password, new Reports(), CancellationToken.None);

@@ -81,7 +81,7 @@ namespace ImapBackupTool.Tests
         }
 
         /// <summary>Runs readpst (one .eml per message, deleted items included) and returns the messages by folder.</summary>
-        private static Dictionary<string, List<MimeMessage>> ReadPst(string file)
+        internal static Dictionary<string, List<MimeMessage>> ReadPst(string file)
         {
             var output = TestEnvironment.NewTempFolder();
             var start = new ProcessStartInfo("readpst") { RedirectStandardOutput = true, RedirectStandardError = true };
