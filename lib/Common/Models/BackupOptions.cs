@@ -23,20 +23,4 @@ namespace ImapBackupTool.Common.Models
         /// <summary>Empty means every selectable folder.</summary>
         public List<string> SelectedFolders { get; set; } = new List<string>();
     }
-
-    public class BackupProgressInfo
-    {
-        public int PercentComplete { get; set; }
-        public string CurrentFolder { get; set; }
-        public int EmailsDone { get; set; }
-        public int TotalEmails { get; set; }
-        public double SpeedMbps { get; set; }
-        public int EtaSeconds { get; set; }
-        /// <summary>The index of the current folder in the options' SelectedFolders.</summary>
-        public int FolderIndex { get; set; }
-        public int FolderDone { get; set; }
-        public int FolderTotal { get; set; }
-        public string StatusMessage { get; set; }
-        public bool FreeLimitReached { get; set; }
-    }
 }

@@ -1,9 +1,9 @@
-namespace ImapBackupTool.UI.Views
+namespace ImapBackupTool.Common.Models
 {
     /// <summary>
     /// Progress snapshot reported while a backup is running.
     /// </summary>
-    public class BackupProgressUpdate
+    public class BackupProgressInfo
     {
         /// <summary>
         /// Whole-number percentage of the backup finished so far.
@@ -22,5 +22,7 @@ namespace ImapBackupTool.UI.Views
         /// at index 0.
         /// </summary>
         public int FolderIndex { get; set; } = -1;
+        /// <summary>Set when the free edition left emails of the folder out.</summary>
+        public bool FreeLimitReached { get; set; }
     }
 }
