@@ -19,8 +19,8 @@ namespace ImapBackupTool.Tests
 {
     public class ExportTests
     {
-        private const string AccountId = "acc-1";
-        private const string Account = "bob@x.test";
+        private const string AccountId = ExportStore.AccountId;
+        private const string Account = ExportStore.Account;
         private const string Umlauts = "Grüße aus Köln ✓";
 
         /// <summary>
@@ -28,57 +28,27 @@ namespace ImapBackupTool.Tests
         /// "Quiet") and "Quiet" (a body line starting with "From "); Archive/INBOX, whose last
         /// segment clashes with INBOX, holds the non-ASCII subject.
         /// </summary>
-        private sealed class Store
+        private static async Task<ExportStore> CreateStoreAsync(bool compressAndEncrypt = false)
         {
-            public string Destination = TestEnvironment.NewTempFolder();
-            public DatabaseService Db = new DatabaseService(Path.Combine(TestEnvironment.NewTempFolder(), "index.db"));
-            public StorageService Storage;
-            public List<byte[]> Raw = new List<byte[]>();
-        }
-
-        private static async Task<Store> CreateStoreAsync(bool compressAndEncrypt = false)
-        {
-            var store = new Store();
-            store.Storage = new StorageService(store.Destination, compressAndEncrypt, compressAndEncrypt, TestEnvironment.NewTempFolder());
+            var store = new ExportStore(compressAndEncrypt);
 
             var body = new BodyBuilder { TextBody = "Please see the report." };
             body.Attachments.Add("report.txt", Encoding.UTF8.GetBytes("quarterly numbers"));
-            await AddAsync(store, store.Storage, "INBOX", 1, Message("Report attached", new DateTime(2024, 3, 2), body));
-            await AddAsync(store, store.Storage, "INBOX", 2, Message("Quiet", new DateTime(2024, 3, 1),
+            await store.AddAsync("INBOX", Message("Report attached", new DateTime(2024, 3, 2), body));
+            await store.AddAsync("INBOX", Message("Quiet", new DateTime(2024, 3, 1),
                 new BodyBuilder { TextBody = "Hello\nFrom here on, it is quiet.\n" }));
-            await AddAsync(store, store.Storage, "Archive/INBOX", 3, Message(Umlauts, new DateTime(2024, 1, 5),
+            await store.AddAsync("Archive/INBOX", Message(Umlauts, new DateTime(2024, 1, 5),
                 new BodyBuilder { HtmlBody = "<p>Hello <b>world</b></p>" }));
 
             // A download to another destination shares the index but is not this export's.
             var elsewhere = new StorageService(TestEnvironment.NewTempFolder(), false, false, null);
-            await AddAsync(store, elsewhere, "INBOX", 4, Message("Elsewhere", new DateTime(2024, 2, 1), new BodyBuilder { TextBody = "x" }));
+            await store.AddAsync("INBOX", Message("Elsewhere", new DateTime(2024, 2, 1), new BodyBuilder { TextBody = "x" }), elsewhere);
             return store;
         }
 
-        private static MimeMessage Message(string subject, DateTime date, BodyBuilder body)
-        {
-            var message = new MimeMessage { Subject = subject, Date = new DateTimeOffset(date, TimeSpan.Zero), Body = body.ToMessageBody() };
-            message.From.Add(new MailboxAddress("Alice", "alice@x.test"));
-            message.To.Add(new MailboxAddress("Bob", Account));
-            return message;
-        }
+        private static MimeMessage Message(string subject, DateTime date, BodyBuilder body) => ExportStore.Message(subject, date, body);
 
-        private static async Task AddAsync(Store store, StorageService storage, string folder, int uid, MimeMessage message)
-        {
-            var stream = new MemoryStream();
-            message.WriteTo(stream);
-            var raw = stream.ToArray();
-            if (storage == store.Storage)
-                store.Raw.Add(raw);
-            var path = await storage.SaveMessageAsync(AccountId, folder, uid.ToString(), raw, CancellationToken.None);
-            await store.Db.SaveStoredMessageAsync(new StoredMessage
-            {
-                AccountId = AccountId, Folder = folder, UidValidity = 1, Uid = uid, FilePath = path,
-                Size = raw.Length, Date = message.Date.UtcDateTime
-            });
-        }
-
-        private static async Task<string> ExportAsync(Store store, ExportFormat format, ExportLayoutMode layout,
+        private static async Task<string> ExportAsync(ExportStore store, ExportFormat format, ExportLayoutMode layout,
             IProgress<ExportProgressInfo> progress = null, params string[] folders)
         {
             var options = new ExportOptions { LayoutMode = layout, AccountEmail = Account, SelectedFolderPaths = folders.ToList() };
@@ -167,7 +137,7 @@ namespace ImapBackupTool.Tests
         {
             var store = await CreateStoreAsync();
             var longBody = string.Join("\n", Enumerable.Range(1, 120).Select(i => "Line " + i + " " + new string('w', 150)));
-            await AddAsync(store, store.Storage, "INBOX", 5, Message("Long", new DateTime(2024, 3, 3), new BodyBuilder { TextBody = longBody }));
+            await store.AddAsync("INBOX", Message("Long", new DateTime(2024, 3, 3), new BodyBuilder { TextBody = longBody }));
 
             var root = await ExportAsync(store, ExportFormat.Pdf, ExportLayoutMode.OneFilePerExportFolder);
 

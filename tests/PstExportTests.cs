@@ -21,54 +21,25 @@ namespace ImapBackupTool.Tests
     /// </summary>
     public class PstExportTests
     {
-        private const string AccountId = "acc-pst";
+        private const string AccountId = ExportStore.AccountId;
         private const string Umlauts = "Grüße aus Köln ✓";
 
-        private sealed class Store
-        {
-            public string Destination = TestEnvironment.NewTempFolder();
-            public DatabaseService Db = new DatabaseService(Path.Combine(TestEnvironment.NewTempFolder(), "index.db"));
-            public StorageService Storage;
-            public int Uid;
-
-            public Store() => Storage = new StorageService(Destination, false, false, null);
-        }
-
         private static MimeMessage Message(string subject, BodyBuilder body)
-        {
-            var message = new MimeMessage { Subject = subject, Date = new DateTimeOffset(2024, 3, 2, 9, 30, 0, TimeSpan.Zero), Body = body.ToMessageBody() };
-            message.From.Add(new MailboxAddress("Alice", "alice@x.test"));
-            message.To.Add(new MailboxAddress("Bob", "bob@x.test"));
-            return message;
-        }
-
-        private static async Task AddAsync(Store store, string folder, MimeMessage message)
-        {
-            var stream = new MemoryStream();
-            message.WriteTo(stream);
-            var raw = stream.ToArray();
-            int uid = ++store.Uid;
-            var path = await store.Storage.SaveMessageAsync(AccountId, folder, uid.ToString(), raw, CancellationToken.None);
-            await store.Db.SaveStoredMessageAsync(new StoredMessage
-            {
-                AccountId = AccountId, Folder = folder, UidValidity = 1, Uid = uid, FilePath = path, Size = raw.Length,
-                Date = message.Date.UtcDateTime,
-            });
-        }
+            => ExportStore.Message(subject, new DateTime(2024, 3, 2, 9, 30, 0), body);
 
         /// <summary>INBOX: a text message with an attachment and the non-ASCII subject; Archive: an HTML message.</summary>
-        private static async Task<Store> CreateStoreAsync()
+        private static async Task<ExportStore> CreateStoreAsync()
         {
-            var store = new Store();
+            var store = new ExportStore();
             var report = new BodyBuilder { TextBody = "Please see the report." };
             report.Attachments.Add("report.txt", Encoding.UTF8.GetBytes("quarterly numbers"));
-            await AddAsync(store, "INBOX", Message("Report attached", report));
-            await AddAsync(store, "INBOX", Message(Umlauts, new BodyBuilder { TextBody = "Schöne Grüße" }));
-            await AddAsync(store, "Archive", Message("Styled", new BodyBuilder { HtmlBody = "<p>Hello <b>world</b></p>" }));
+            await store.AddAsync("INBOX", Message("Report attached", report));
+            await store.AddAsync("INBOX", Message(Umlauts, new BodyBuilder { TextBody = "Schöne Grüße" }));
+            await store.AddAsync("Archive", Message("Styled", new BodyBuilder { HtmlBody = "<p>Hello <b>world</b></p>" }));
             return store;
         }
 
-        private static async Task<string[]> ExportAsync(Store store, ExportFormat format, ExportLayoutMode layout)
+        private static async Task<string[]> ExportAsync(ExportStore store, ExportFormat format, ExportLayoutMode layout)
         {
             var options = new ExportOptions { LayoutMode = layout, AccountEmail = "bob@x.test" };
             var result = await new ExportEngine(store.Storage, store.Db)
@@ -149,14 +120,14 @@ namespace ImapBackupTool.Tests
         [Fact]
         public async Task LargeFolderAndAttachment_ReadBackWhole()
         {
-            var store = new Store();
+            var store = new ExportStore();
             var data = new byte[100 * 1024];
             new Random(7).NextBytes(data);
             var big = new BodyBuilder { TextBody = new string('z', 20000) };
             big.Attachments.Add("data.bin", data);
-            await AddAsync(store, "Bulk", Message("Big", big));
+            await store.AddAsync("Bulk", Message("Big", big));
             for (int i = 0; i < 460; i++)
-                await AddAsync(store, "Bulk", Message($"Note {i:D3} " + new string('s', 40), new BodyBuilder { TextBody = "n" + i }));
+                await store.AddAsync("Bulk", Message($"Note {i:D3} " + new string('s', 40), new BodyBuilder { TextBody = "n" + i }));
 
             var file = (await ExportAsync(store, ExportFormat.Pst, ExportLayoutMode.OneFilePerExportFolder)).Single();
 
