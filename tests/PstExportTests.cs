@@ -51,12 +51,14 @@ namespace ImapBackupTool.Tests
             return files;
         }
 
-        /// <summary>Runs readpst (one .eml per message, deleted items included) and returns the messages by folder.</summary>
+        /// <summary>Runs readpst (one .eml per message, deleted items included, in one process) and returns the messages by folder.</summary>
         internal static Dictionary<string, List<MimeMessage>> ReadPst(string file)
         {
             var output = TestEnvironment.NewTempFolder();
             var start = new ProcessStartInfo("readpst") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var arg in new[] { "-D", "-e", "-o", output, file })
+            // -j 0: readpst's parallel jobs share one file offset across their processes and now
+            // and then read a block from the wrong place, which drops messages at random.
+            foreach (var arg in new[] { "-j", "0", "-D", "-e", "-o", output, file })
                 start.ArgumentList.Add(arg);
             using (var process = Process.Start(start))
             {
