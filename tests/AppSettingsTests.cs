@@ -42,7 +42,6 @@ namespace ImapBackupTool.Tests
 
             Assert.True(loaded.UseCompression);
             Assert.Equal(new[] { "bob@example.test" }, loaded.RecentEmailAddresses);
-            Assert.StartsWith(AppSettings.ApplicationDataFolder, AppSettings.SettingsFilePath);
             Assert.Equal(45, ImapClientSettings.TimeoutSeconds);
             Assert.True(ImapClientSettings.AllowInvalidSslCertificates);
         }

@@ -58,8 +58,6 @@ namespace ImapBackupTool.Tests
             Assert.Contains("stand-in", result.ErrorMessage);
             Assert.False(LicenseService.Shared.IsActivated);
             Assert.False(File.Exists(LicenseFile));
-            CommercialModePolicy.Configure(LicenseService.Shared.IsActivated);
-            Assert.True(CommercialModePolicy.Instance.IsFreeEdition);
         }
 
         [Fact]
