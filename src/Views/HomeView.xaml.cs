@@ -282,6 +282,7 @@ namespace ImapBackupTool.UI.Views
             if (account == null) return;
 
             TbEmail.Text = account.Email;
+            ApplyProvider(account.ProviderId ?? "Others");
             TbImapServer.Text = account.ImapHost;
             TbPort.Text = account.Port.ToString();
             CbSsl.IsChecked = account.UseSsl;
@@ -294,7 +295,6 @@ namespace ImapBackupTool.UI.Views
             // from clearing and reloading the password restored above.
             _passwordAccountId = account.Email?.Trim().ToLowerInvariant();
             CbShowPassword.IsChecked = false;
-            ApplyProvider(account.ProviderId ?? "Others");
             ShowWizard();
             ShowWizardStep(1);
 
