@@ -543,17 +543,19 @@ namespace ImapBackupTool.UI.Views
                         await Application.Current.Dispatcher.InvokeAsync(() =>
                             TbStatusMessage.Text = $"{stopLabel} Exporting downloaded emails to {fmt}…");
 
-                        using (var exportCts = CancellationTokenSource.CreateLinkedTokenSource(token))
+                        // After a Stop the outer token is already cancelled, so the partial export
+                        // gets a token of its own; after a failure a Stop still cancels it.
+                        using (var exportCts = wasCancelled ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(token))
                         {
                             var exportResult = await RunMailboxExportAsync(
                                 storage, db, emlAccountId, fmt, exportCts.Token).ConfigureAwait(false);
 
                             await Application.Current.Dispatcher.InvokeAsync(() =>
                             {
-                                // This checks the outer token, not exportResult, so a user stop
+                                // This checks the export's token, not exportResult, so a user stop
                                 // during the export is reported as cancelled rather than as an
                                 // export failure.
-                                if (token.IsCancellationRequested)
+                                if (exportCts.IsCancellationRequested)
                                 {
                                     TbStatusMessage.Text = stopLabel + " Export cancelled.";
                                     return;
