@@ -11,6 +11,7 @@ using ImapBackupTool.Core.Export;
 using ImapBackupTool.Core.Licensing;
 using ImapBackupTool.Storage;
 using ImapBackupTool.Tests.Support;
+using MailKit;
 using Xunit;
 
 namespace ImapBackupTool.Tests
@@ -85,19 +86,25 @@ namespace ImapBackupTool.Tests
         }
 
         [Fact]
-        public async Task FreeEdition_BacksUpTenPerFolderUntilActivated()
+        public async Task FreeEdition_BacksUpTenPerFolderOverAllRunsUntilActivated()
         {
             var user = _server.CreateUser();
-            await _server.AppendAsync(user, "INBOX", Enumerable.Range(1, 12).Select(i => DovecotServer.Message("m" + i, "b")).ToArray());
+            await _server.AppendAsync(user, "INBOX", Enumerable.Range(1, 12).Select(i => DovecotServer.Message("m" + i, "b", Day(i))).ToArray());
+            var lastDays = Options(user, "INBOX");
+            lastDays.UseDateRange = true;
+            lastDays.DateFrom = new DateTime(2024, 3, 9);
+            var first = await BackupServiceFactory.Create(_db, _storage).RunAsync(lastDays, DovecotServer.Password, new Reports(), CancellationToken.None);
+            Assert.Equal(4, first.Value.EmailsProcessed);
             var reports = new Reports();
 
+            // The four already stored count toward the folder's ten.
             var free = await BackupServiceFactory.Create(_db, _storage).RunAsync(Options(user, "INBOX"), DovecotServer.Password, reports, CancellationToken.None);
 
-            Assert.Equal(10, free.Value.EmailsProcessed);
+            Assert.Equal(6, free.Value.EmailsProcessed);
             Assert.Contains(reports.All, r => r.FreeLimitReached);
-            // Another free run takes the same ten, not the two left over.
             var freeAgain = await BackupServiceFactory.Create(_db, _storage).RunAsync(Options(user, "INBOX"), DovecotServer.Password, new Reports(), CancellationToken.None);
             Assert.Equal(0, freeAgain.Value.EmailsProcessed);
+            Assert.Equal(10, StoredFiles(user));
 
             CommercialModePolicy.Configure(true);
             reports = new Reports();
@@ -151,6 +158,12 @@ namespace ImapBackupTool.Tests
             var cancelledJob = (await _db.GetRecentJobsAsync(1)).Single();
             Assert.Equal((BackupStatus.Cancelled, 1), (cancelledJob.Status, cancelledJob.EmailsProcessed));
             Assert.Equal(1, StoredFiles(user));
+            // The backup page then exports what was downloaded, on a token of its own.
+            var exportOptions = new ExportOptions { AccountEmail = user };
+            var partial = await new ExportEngine(_storage, _db).ExportAsync(
+                user, ExportFormat.Eml, _destination, exportOptions, null, new CancellationTokenSource().Token);
+            Assert.True(partial.IsSuccess, partial.ErrorMessage);
+            Assert.Single(Directory.GetFiles(Path.Combine(_destination, user), "*.eml", SearchOption.AllDirectories));
 
             // Last, because Dovecot slows down the logins after a failed one.
             var wrong = await service.RunAsync(Options(user), "wrong", new Reports(), CancellationToken.None);
@@ -160,6 +173,40 @@ namespace ImapBackupTool.Tests
             var failedJob = (await _db.GetRecentJobsAsync(1)).Single();
             Assert.Equal(BackupStatus.Failed, failedJob.Status);
             Assert.Equal(wrong.ErrorMessage, failedJob.ErrorSummary);
+        }
+
+        [Fact]
+        public async Task EachDestination_BacksUpAndExportsItsOwnMessages_WhateverItsLetterCase()
+        {
+            var user = _server.CreateUser();
+            await _server.AppendAsync(user, "INBOX", DovecotServer.Message("one", "1"), DovecotServer.Message("two", "2"));
+            var parent = TestEnvironment.NewTempFolder();
+            var destination = Directory.CreateDirectory(Path.Combine(parent, "Backups")).FullName;
+            var storage = new StorageService(destination, false, false, TestEnvironment.NewTempFolder());
+            Task<Result<BackupJob>> Backup(StorageService to) =>
+                BackupServiceFactory.Create(_db, to).RunAsync(Options(user), DovecotServer.Password, new Reports(), CancellationToken.None);
+            await Backup(storage);
+            await Backup(_storage);
+            // Meanwhile one email arrives and one is deleted on the server.
+            await _server.AppendAsync(user, "INBOX", DovecotServer.Message("three", "3"));
+            using (var client = await _server.LoginAsync(user))
+            {
+                await client.Inbox.OpenAsync(FolderAccess.ReadWrite);
+                await client.Inbox.AddFlagsAsync(0, MessageFlags.Deleted, true);
+                await client.Inbox.ExpungeAsync();
+            }
+
+            var again = await Backup(storage);
+
+            Assert.Equal(1, again.Value.EmailsProcessed);
+            // Linux paths are case-sensitive, so a link named in other letter case stands for the
+            // same folder typed in other case on Windows.
+            var retyped = Path.Combine(parent, "BACKUPS");
+            Directory.CreateSymbolicLink(retyped, destination);
+            var export = await new ExportEngine(new StorageService(retyped, false, false, null), _db).ExportAsync(
+                user, ExportFormat.Eml, retyped, new ExportOptions { AccountEmail = user }, null, CancellationToken.None);
+            Assert.True(export.IsSuccess, export.ErrorMessage);
+            Assert.Equal(3, Directory.GetFiles(Path.Combine(destination, user), "*.eml", SearchOption.AllDirectories).Length);
         }
 
         private BackupOptions Options(string user, params string[] folders) => new BackupOptions

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using ImapBackupTool.Common.Models;
 using ImapBackupTool.Storage;
 using ImapBackupTool.Tests.Support;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace ImapBackupTool.Tests
@@ -33,15 +34,17 @@ namespace ImapBackupTool.Tests
             Assert.Equal(DateTimeKind.Utc, bob.LastBackupAt.Value.Kind);
             Assert.Null(await db.GetAccountByIdAsync("nobody@x.test"));
 
+            // Ids compare case-blind, as the saved passwords do.
+            bob.Id = "Bob@X.test";
             bob.TotalBacked = 10;
             bob.LastBackupAt = null;
             await db.SaveAccountAsync(bob);
-            var updated = await db.GetAccountByIdAsync("bob@x.test");
+            var updated = await db.GetAccountByIdAsync("bob@x.TEST");
             Assert.Equal(10, updated.TotalBacked);
             Assert.Null(updated.LastBackupAt);
             Assert.Equal(2, (await db.GetAllAccountsAsync()).Count);
 
-            await db.DeleteAccountAsync("bob@x.test");
+            await db.DeleteAccountAsync("BOB@x.test");
             Assert.Null(await db.GetAccountByIdAsync("bob@x.test"));
             Assert.Equal(new[] { "amy@x.test" }, (await db.GetAllAccountsAsync()).Select(a => a.Id));
         }
@@ -80,7 +83,24 @@ namespace ImapBackupTool.Tests
         }
 
         [Fact]
-        public async Task StoredMessage_WithSameUidIsReplaced()
+        public async Task JobsLeftRunningByAnEarlierProcess_BecomeInterrupted()
+        {
+            var path = NewDatabasePath();
+            using var db = new DatabaseService(path);
+            var job = new BackupJob { AccountId = "a", Status = BackupStatus.Running };
+            await db.InsertJobAsync(job);
+            // A copy of the file is one this process has not opened yet, as the next start sees it.
+            SqliteConnection.ClearAllPools();
+            var copy = Path.Combine(TestEnvironment.NewTempFolder(), "copy.db");
+            File.Copy(path, copy);
+
+            Assert.Equal(BackupStatus.Interrupted, (await new DatabaseService(copy).GetRecentJobsAsync(1)).Single().Status);
+            // The job running in this process is never touched.
+            Assert.Equal(BackupStatus.Running, (await new DatabaseService(path).GetRecentJobsAsync(1)).Single().Status);
+        }
+
+        [Fact]
+        public async Task StoredMessage_IsReplacedInItsOwnFileOnly()
         {
             using var db = new DatabaseService(NewDatabasePath());
             var message = new StoredMessage
@@ -89,14 +109,16 @@ namespace ImapBackupTool.Tests
                 FilePath = "/old.eml", Size = 10, Sha256 = "ab", Date = new DateTime(2024, 2, 3, 4, 5, 6, DateTimeKind.Utc)
             };
             await db.SaveStoredMessageAsync(message);
-            message.FilePath = "/new.eml";
+            message.Size = 20;
+            message.FilePath = "/Old.eml";
             await db.SaveStoredMessageAsync(message);
-            await db.SaveStoredMessageAsync(new StoredMessage { AccountId = "a", Folder = "INBOX", UidValidity = 8, Uid = 1, FilePath = "/other.eml" });
+            // The same message stored under another destination is a row of its own.
+            await db.SaveStoredMessageAsync(new StoredMessage { AccountId = "A", Folder = "INBOX", UidValidity = 7, Uid = 1, FilePath = "/other.eml" });
             await db.SaveStoredMessageAsync(new StoredMessage { AccountId = "b", Folder = "INBOX", UidValidity = 7, Uid = 1, FilePath = "/b.eml" });
 
             var stored = await db.GetStoredMessagesAsync("a");
-            Assert.Equal(new[] { "/new.eml", "/other.eml" }, stored.Select(m => m.FilePath));
-            Assert.Equal(("<m@x>", 10L, "ab", message.Date), (stored[0].MessageId, stored[0].Size, stored[0].Sha256, stored[0].Date));
+            Assert.Equal(new[] { "/Old.eml", "/other.eml" }, stored.Select(m => m.FilePath));
+            Assert.Equal(("<m@x>", 20L, "ab", message.Date), (stored[0].MessageId, stored[0].Size, stored[0].Sha256, stored[0].Date));
         }
 
         [Fact]

@@ -21,9 +21,12 @@ namespace ImapBackupTool.Storage
         // "database is locked".
         private const int BusyTimeoutMs = 30000;
 
+        // Account ids compare case-blind, as CredentialStore's keys do. The index keeps a row per
+        // message and stored file, so each destination the account is backed up to has its own rows;
+        // its paths compare case-blind, as Windows paths do.
         private const string Schema = @"
 CREATE TABLE IF NOT EXISTS accounts (
-    id TEXT PRIMARY KEY,
+    id TEXT PRIMARY KEY COLLATE NOCASE,
     email TEXT,
     provider_id TEXT,
     imap_host TEXT,
@@ -36,7 +39,7 @@ CREATE TABLE IF NOT EXISTS accounts (
     total_backed INTEGER NOT NULL);
 CREATE TABLE IF NOT EXISTS jobs (
     id INTEGER PRIMARY KEY AUTOINCREMENT,
-    account_id TEXT,
+    account_id TEXT COLLATE NOCASE,
     account_email TEXT,
     destination_email TEXT,
     session_type TEXT,
@@ -53,16 +56,16 @@ CREATE TABLE IF NOT EXISTS jobs (
     error_summary TEXT);
 CREATE INDEX IF NOT EXISTS jobs_started ON jobs (started_at);
 CREATE TABLE IF NOT EXISTS stored_messages (
-    account_id TEXT NOT NULL,
+    account_id TEXT NOT NULL COLLATE NOCASE,
     folder TEXT NOT NULL,
     uid_validity INTEGER NOT NULL,
     uid INTEGER NOT NULL,
     message_id TEXT,
-    file_path TEXT NOT NULL,
+    file_path TEXT NOT NULL COLLATE NOCASE,
     size INTEGER NOT NULL,
     sha256 TEXT,
     date TEXT,
-    PRIMARY KEY (account_id, folder, uid_validity, uid));";
+    PRIMARY KEY (account_id, folder, uid_validity, uid, file_path));";
 
         private const string JobColumns = "id, account_id, account_email, destination_email, session_type, status, " +
             "started_at, completed_at, destination_path, save_format, split_pst, split_size_gb, emails_processed, " +
@@ -73,7 +76,10 @@ CREATE TABLE IF NOT EXISTS stored_messages (
 
         private readonly string _path;
         private readonly string _connectionString;
-        private readonly SemaphoreSlim _schemaGate = new SemaphoreSlim(1, 1);
+        // One gate for every instance, so no job of this process is recorded before the first
+        // open has marked the earlier processes' jobs.
+        private static readonly SemaphoreSlim _schemaGate = new SemaphoreSlim(1, 1);
+        private static readonly HashSet<string> _openedFiles = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private bool _schemaReady;
 
         public DatabaseService() : this(null) { }
@@ -193,7 +199,7 @@ VALUES ($account, $folder, $uidValidity, $uid, $messageId, $file, $size, $sha, $
             using (var connection = await OpenAsync().ConfigureAwait(false))
             using (var command = Command(connection, @"
 SELECT account_id, folder, uid_validity, uid, message_id, file_path, size, sha256, date
-FROM stored_messages WHERE account_id = $account ORDER BY folder, uid_validity, uid", ("$account", accountId)))
+FROM stored_messages WHERE account_id = $account ORDER BY folder, uid_validity, uid, file_path", ("$account", accountId)))
                 return await ReadAllAsync(command, r => new StoredMessage
                 {
                     AccountId = r.GetString(0),
@@ -262,6 +268,14 @@ ORDER BY started_at DESC, id DESC LIMIT 1", ("$account", accountId)))
                 // WAL lets readers and a writer work at once and is kept in the file itself.
                 using (var command = Command(connection, "PRAGMA journal_mode = WAL;" + Schema))
                     await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+                // A job still Running when this process first opens the file belongs to a program
+                // that was closed mid-run.
+                if (_openedFiles.Add(Path.GetFullPath(_path)))
+                {
+                    using (var command = Command(connection, "UPDATE jobs SET status = $interrupted WHERE status = $running",
+                               ("$interrupted", BackupStatus.Interrupted.ToString()), ("$running", BackupStatus.Running.ToString())))
+                        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+                }
                 _schemaReady = true;
             }
             finally

@@ -49,6 +49,19 @@ namespace ImapBackupTool.Storage
             => Path.Combine(_destinationPath, EmailsFolderName, SafeName(accountId));
 
         /// <summary>
+        /// Whether an index row's file is one of this destination's downloads and still there, as
+        /// backup and export both ask. Paths compare case-blind, as Windows paths do, so a
+        /// destination typed in other letter case is the same one to both.
+        /// </summary>
+        internal bool HoldsFile(string accountId, string filePath)
+        {
+            var root = Path.GetFullPath(GetEmailsRoot(accountId)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return !string.IsNullOrEmpty(filePath)
+                   && Path.GetFullPath(filePath).StartsWith(root, StringComparison.OrdinalIgnoreCase)
+                   && File.Exists(filePath);
+        }
+
+        /// <summary>
         /// Stores the raw message as one file in the IMAP folder's subfolder under GetEmailsRoot
         /// (compressed and encrypted as configured) and returns the file's full path.
         /// </summary>

@@ -135,17 +135,13 @@ namespace ImapBackupTool.Core.Export
 
         /// <summary>
         /// The selected folders' messages, one list per folder in date order. Only files under
-        /// this storage's emails root are taken: the index is shared by every destination the
-        /// account was ever backed up to.
+        /// this storage's emails root are taken: the index holds every destination the account
+        /// was ever backed up to.
         /// </summary>
         private async Task<List<List<StoredMessage>>> LoadFoldersAsync(string accountId, ExportOptions options)
         {
-            var root = Path.GetFullPath(_storage.GetEmailsRoot(accountId)).TrimEnd(Path.DirectorySeparatorChar)
-                       + Path.DirectorySeparatorChar;
             var rows = (await _db.GetStoredMessagesAsync(accountId).ConfigureAwait(false))
-                .Where(r => !string.IsNullOrEmpty(r.FilePath)
-                            && Path.GetFullPath(r.FilePath).StartsWith(root, StringComparison.Ordinal)
-                            && File.Exists(r.FilePath))
+                .Where(r => _storage.HoldsFile(accountId, r.FilePath))
                 .ToList();
 
             var selected = options.SelectedFolderPaths ?? new List<string>();

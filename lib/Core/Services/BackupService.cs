@@ -171,12 +171,9 @@ namespace ImapBackupTool.Core.Services
             /// </summary>
             private async Task LoadStoredMessagesAsync()
             {
-                var root = Path.GetFullPath(_storage.GetEmailsRoot(_options.AccountId)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (var row in await _db.GetStoredMessagesAsync(_options.AccountId).ConfigureAwait(false))
                 {
-                    if (string.IsNullOrEmpty(row.FilePath)
-                        || !Path.GetFullPath(row.FilePath).StartsWith(root, StringComparison.OrdinalIgnoreCase)
-                        || !File.Exists(row.FilePath))
+                    if (!_storage.HoldsFile(_options.AccountId, row.FilePath))
                         continue;
                     _storedKeys.Add((row.Folder, row.UidValidity, row.Uid));
                     if (!string.IsNullOrEmpty(row.MessageId))
@@ -220,11 +217,19 @@ namespace ImapBackupTool.Core.Services
                     .OrderBy(u => u.Id)
                     .ToList();
                 var limitReached = false;
-                if (CommercialModePolicy.Instance.IsFreeEdition && uids.Count > CommercialModePolicy.FreeEditionEmailsPerFolder)
+                if (CommercialModePolicy.Instance.IsFreeEdition)
                 {
-                    // Always the lowest UIDs, so later runs cannot add further messages of the folder.
-                    uids = uids.Take(CommercialModePolicy.FreeEditionEmailsPerFolder).ToList();
-                    limitReached = true;
+                    // The folder's emails already stored under this destination count toward its
+                    // limit, so runs with other date ranges cannot gather more; new ones are taken
+                    // lowest UID first.
+                    bool IsStored(UniqueId uid) => _storedKeys.Contains((folder.FullName, (long)folder.UidValidity, (long)uid.Id));
+                    var room = Math.Max(0, CommercialModePolicy.FreeEditionEmailsPerFolder - _storedKeys.Count(k => k.Folder == folder.FullName));
+                    var fresh = uids.Where(u => !IsStored(u)).ToList();
+                    if (fresh.Count > room)
+                    {
+                        uids = uids.Where(IsStored).Concat(fresh.Take(room)).OrderBy(u => u.Id).ToList();
+                        limitReached = true;
+                    }
                 }
 
                 var messages = uids.Count == 0
