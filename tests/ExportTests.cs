@@ -48,6 +48,14 @@ namespace ImapBackupTool.Tests
 
         private static MimeMessage Message(string subject, DateTime date, BodyBuilder body) => ExportStore.Message(subject, date, body);
 
+        /// <summary>An HTML message whose image is an inline part that the img names by Content-Id.</summary>
+        private static MimeMessage Logo()
+        {
+            var body = new BodyBuilder { HtmlBody = "<p><img src=\"cid:logo1@x.test\"></p>" };
+            body.LinkedResources.Add("logo.png", Encoding.ASCII.GetBytes("PNG logo")).ContentId = "logo1@x.test";
+            return Message("Logo", new DateTime(2024, 3, 4), body);
+        }
+
         private static async Task<string> ExportAsync(ExportStore store, ExportFormat format, ExportLayoutMode layout,
             IProgress<ExportProgressInfo> progress = null, params string[] folders)
         {
@@ -113,9 +121,10 @@ namespace ImapBackupTool.Tests
         }
 
         [Fact]
-        public async Task Html_ShowsHeadersAndBodyAndLinksSavedAttachment()
+        public async Task Html_ShowsHeadersAndBodyAndLinksSavedAttachmentAndInlineImage()
         {
             var store = await CreateStoreAsync();
+            await store.AddAsync("INBOX", Logo());
 
             var root = await ExportAsync(store, ExportFormat.Html, ExportLayoutMode.OneFilePerEmail_WithAttachments);
 
@@ -130,12 +139,19 @@ namespace ImapBackupTool.Tests
             var other = File.ReadAllText(Files(root, "*.html").Single(f => f.Contains("INBOX (2)")));
             Assert.Contains(Umlauts, WebUtility.HtmlDecode(other));
             Assert.Contains("<b>world</b>", other);
+
+            page = Files(root, "*.html").Single(f => f.Contains("Logo"));
+            var src = Regex.Match(File.ReadAllText(page), "src=\"([^\"]+)\"").Groups[1].Value;
+            Assert.Equal("PNG logo", File.ReadAllText(Path.Combine(Path.GetDirectoryName(page), Uri.UnescapeDataString(src))));
         }
 
         [Fact]
         public async Task Pdf_HoldsHeadersBodyAndAttachmentListWithUnprintableCharactersReplaced()
         {
             var store = await CreateStoreAsync();
+            // The emoji comes first in INBOX, so the rest of the folder follows it.
+            await store.AddAsync("INBOX", Message("Grüße – Résumé 😀", new DateTime(2024, 2, 28),
+                new BodyBuilder { TextBody = "Schöne Grüße aus Köln: äàñçøå" }));
             var longBody = string.Join("\n", Enumerable.Range(1, 120).Select(i => "Line " + i + " " + new string('w', 150)));
             await store.AddAsync("INBOX", Message("Long", new DateTime(2024, 3, 3), new BodyBuilder { TextBody = longBody }));
 
@@ -146,6 +162,8 @@ namespace ImapBackupTool.Tests
             using (var inbox = PdfDocument.Open(Path.Combine(root, "INBOX", "INBOX.pdf")))
             {
                 var text = string.Concat(inbox.GetPages().Select(p => p.Text));
+                Assert.Contains("Subject: Grüße – Résumé ?", text);
+                Assert.Contains("Schöne Grüße aus Köln: äàñçøå", text);
                 Assert.Contains("Subject: Report attached", text);
                 Assert.Contains("Please see the report.", text);
                 Assert.Contains("report.txt (17 bytes)", text);
@@ -156,20 +174,21 @@ namespace ImapBackupTool.Tests
             using (var archive = PdfDocument.Open(Path.Combine(root, "INBOX (2)", "INBOX (2).pdf")))
             {
                 var text = archive.GetPage(1).Text;
-                Assert.Matches("Subject: Gr.+e aus K.ln \\?", text);
+                Assert.Contains("Subject: Grüße aus Köln ?", text);
                 Assert.Contains("Hello world", text);
             }
         }
 
         [Fact]
-        public async Task Msg_HoldsSubjectSenderAndAttachment()
+        public async Task Msg_HoldsSubjectSenderAndAttachmentsInlineImagesToo()
         {
             var store = await CreateStoreAsync();
+            await store.AddAsync("INBOX", Logo());
 
             var root = await ExportAsync(store, ExportFormat.Msg, ExportLayoutMode.OneFilePerExportFolder, null, "INBOX");
 
             var files = Files(root, "*.msg");
-            Assert.Equal(2, files.Length);
+            Assert.Equal(3, files.Length);
             using (var msg = new MsgReader.Outlook.Storage.Message(files.Single(f => f.Contains("Report"))))
             {
                 Assert.Equal("Report attached", msg.Subject);
@@ -177,6 +196,13 @@ namespace ImapBackupTool.Tests
                 var attachment = Assert.IsType<MsgReader.Outlook.Storage.Attachment>(Assert.Single(msg.Attachments));
                 Assert.Equal("report.txt", attachment.FileName);
                 Assert.Equal("quarterly numbers", Encoding.UTF8.GetString(attachment.Data));
+            }
+            using (var msg = new MsgReader.Outlook.Storage.Message(files.Single(f => f.Contains("Logo"))))
+            {
+                var logo = Assert.IsType<MsgReader.Outlook.Storage.Attachment>(Assert.Single(msg.Attachments));
+                Assert.True(logo.IsInline);
+                Assert.Equal("logo1@x.test", logo.ContentId);
+                Assert.Equal("PNG logo", Encoding.ASCII.GetString(logo.Data));
             }
         }
 

@@ -76,6 +76,13 @@ namespace ImapBackupTool.Core.Export
             return sb.ToString().Trim();
         }
 
+        /// <summary>
+        /// The parts shown inside the HTML body, such as a logo, which its cid: links name by
+        /// Content-Id; they are not among the message's attachments.
+        /// </summary>
+        protected static IEnumerable<MimeEntity> InlineParts(MimeMessage message)
+            => message.BodyParts.Where(p => p.ContentId != null && !p.IsAttachment && !(p is TextPart));
+
         internal static string AttachmentName(MimeEntity attachment)
         {
             string name = null;

@@ -1,14 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using MimeKit;
 
 namespace ImapBackupTool.Core.Export
 {
     /// <summary>
     /// Writes messages as one HTML page: headers, body, then links to the attachments, which
-    /// are saved in the "&lt;page&gt;_files" folder beside the page.
+    /// are saved in the "&lt;page&gt;_files" folder beside the page, as are the body's inline
+    /// parts, which its cid: links then lead to.
     /// </summary>
     internal sealed class HtmlExportWriter : ExportFileWriter
     {
@@ -41,7 +44,13 @@ namespace ImapBackupTool.Core.Export
 
             var html = message.HtmlBody;
             if (html != null)
-                _writer.Write(html);
+            {
+                var inline = new Dictionary<string, string>();
+                foreach (var part in InlineParts(message))
+                    inline[part.ContentId] = Href(_attachments.Save(part).FileName);
+                _writer.Write(Regex.Replace(html, @"cid:([^""'\s>)]+)", m =>
+                    inline.TryGetValue(Uri.UnescapeDataString(m.Groups[1].Value), out var href) ? href : m.Value, RegexOptions.IgnoreCase));
+            }
             else
                 _writer.Write("<pre style=\"white-space: pre-wrap\">" + Encode(message.TextBody ?? string.Empty) + "</pre>");
             _writer.Write("\n</div>\n");
@@ -53,8 +62,7 @@ namespace ImapBackupTool.Core.Export
                     _writer.Write("<div class=\"attachments\">\n<p>Attachments:</p>\n<ul>\n");
                 any = true;
                 var (fileName, size) = _attachments.Save(attachment);
-                var href = Uri.EscapeDataString(_attachments.Name) + "/" + Uri.EscapeDataString(fileName);
-                _writer.Write($"<li><a href=\"{Encode(href)}\">{Encode(fileName)}</a> ({FormatSize(size)})</li>\n");
+                _writer.Write($"<li><a href=\"{Encode(Href(fileName))}\">{Encode(fileName)}</a> ({FormatSize(size)})</li>\n");
             }
             if (any)
                 _writer.Write("</ul>\n</div>\n");
@@ -72,6 +80,8 @@ namespace ImapBackupTool.Core.Export
             if (name != "Cc" || value.Length > 0)
                 _writer.Write($"<tr><th align=\"left\">{name}:</th><td>{Encode(value)}</td></tr>\n");
         }
+
+        private string Href(string fileName) => Uri.EscapeDataString(_attachments.Name) + "/" + Uri.EscapeDataString(fileName);
 
         private static string Encode(string text) => WebUtility.HtmlEncode(text);
     }

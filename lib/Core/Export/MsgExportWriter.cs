@@ -33,15 +33,17 @@ namespace ImapBackupTool.Core.Export
                 email.BodyText = BodyAsText(message);
                 email.BodyHtml = message.HtmlBody;
 
-                // MsgKit refuses two attachments of the same name.
+                // MsgKit refuses two attachments of the same name. The inline parts keep their
+                // Content-Id, which the HTML body's cid: links name.
                 var names = new ExportNames();
-                foreach (var attachment in message.Attachments)
+                foreach (var attachment in message.Attachments.Concat(InlineParts(message)))
                 {
                     var name = AttachmentName(attachment);
                     var content = new MemoryStream();
                     WriteAttachment(attachment, content);
                     content.Position = 0;
-                    email.Attachments.Add(content, names.Next(Path.GetFileNameWithoutExtension(name), Path.GetExtension(name)));
+                    email.Attachments.Add(content, names.Next(Path.GetFileNameWithoutExtension(name), Path.GetExtension(name)),
+                        -1, !attachment.IsAttachment, attachment.ContentId);
                 }
                 email.Save(_path);
             }

@@ -1,11 +1,15 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using MimeKit;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts;
+using UglyToad.PdfPig.Fonts.AdobeFontMetrics;
+using UglyToad.PdfPig.Fonts.Encodings;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Graphics.Operations.TextShowing;
 using UglyToad.PdfPig.Writer;
 
 namespace ImapBackupTool.Core.Export
@@ -20,13 +24,12 @@ namespace ImapBackupTool.Core.Export
         private const double FontSize = 10;
         private const double LineHeight = 13;
         private const double Margin = 50;
+        private static readonly AdobeFontMetrics Helvetica = Standard14.GetAdobeFontMetrics(Standard14Font.Helvetica);
 
         private readonly string _path;
         private readonly AttachmentFolder _attachments;
         private readonly PdfDocumentBuilder _builder = new PdfDocumentBuilder();
         private readonly PdfDocumentBuilder.AddedFont _font;
-        // Advance widths by character; null for a character the standard font has no glyph for.
-        private readonly Dictionary<char, double?> _widths = new Dictionary<char, double?>();
         private PdfPageBuilder _page;
         private double _y;
 
@@ -68,7 +71,13 @@ namespace ImapBackupTool.Core.Export
         {
             // A per-folder writer gets its first message right away, so there is always a page.
             if (_page != null)
-                File.WriteAllBytes(_path, _builder.Build());
+            {
+                // PdfPig writes the font first, in StandardEncoding, which has no accented letters;
+                // EmitLine writes WinAnsiEncoding. The names are as long, so the file's offsets hold.
+                var pdf = _builder.Build();
+                "/WinAnsiEncoding "u8.CopyTo(pdf.AsSpan(pdf.AsSpan().IndexOf("/StandardEncoding"u8)));
+                File.WriteAllBytes(_path, pdf);
+            }
             _builder.Dispose();
         }
 
@@ -98,7 +107,7 @@ namespace ImapBackupTool.Core.Export
                 {
                     if (line[i] == ' ')
                         lastSpace = i;
-                    width += Width(line[i]).Value;
+                    width += Glyph(line[i]).Value.Width;
                     if (width > maxWidth)
                         break;
                     i++;
@@ -115,13 +124,19 @@ namespace ImapBackupTool.Core.Export
             if (_y < Margin)
                 NewPage();
             if (line.Length > 0)
-                _page.AddText(line, FontSize, new PdfPoint(Margin, _y), _font);
+            {
+                // AddText would write the line in StandardEncoding: an empty one sets the font and
+                // position, and the line goes in before its end.
+                var operations = _page.CurrentStream.Operations;
+                _page.AddText(string.Empty, FontSize, new PdfPoint(Margin, _y), _font);
+                operations.Insert(operations.Count - 1, new ShowText(line.Select(c => Glyph(c).Value.Code).ToArray()));
+            }
             _y -= LineHeight;
         }
 
         /// <summary>
-        /// The line with every character the font cannot draw replaced by its unaccented letter
-        /// or '?': PdfPig refuses the whole line otherwise.
+        /// The line with every character WinAnsiEncoding has no code for replaced by its
+        /// unaccented letter or '?'.
         /// </summary>
         private string Printable(string line)
         {
@@ -132,32 +147,29 @@ namespace ImapBackupTool.Core.Export
                     sb.Append("    ");
                 else if (char.IsLowSurrogate(c))
                     continue;
-                else if (Width(c) != null)
+                // Nothing beyond the BMP, such as an emoji, is in the encoding.
+                else if (char.IsHighSurrogate(c))
+                    sb.Append('?');
+                else if (Glyph(c) != null)
                     sb.Append(c);
                 else
                 {
                     var decomposed = c.ToString().Normalize(NormalizationForm.FormD)[0];
-                    sb.Append(decomposed != c && Width(decomposed) != null ? decomposed : '?');
+                    sb.Append(decomposed != c && Glyph(decomposed) != null ? decomposed : '?');
                 }
             }
             return sb.ToString();
         }
 
-        private double? Width(char c)
+        /// <summary>
+        /// The character's code in WinAnsiEncoding and its advance width in Helvetica, or null
+        /// when it has no code there.
+        /// </summary>
+        private static (byte Code, double Width)? Glyph(char c)
         {
-            if (_widths.TryGetValue(c, out var width))
-                return width;
-            try
-            {
-                var letters = _page.MeasureText(c.ToString(), FontSize, new PdfPoint(0, 0), _font);
-                width = letters.Count == 1 ? letters[0].EndBaseLine.X - letters[0].StartBaseLine.X : (double?)null;
-            }
-            catch (InvalidOperationException)
-            {
-                width = null;
-            }
-            _widths[c] = width;
-            return width;
+            var name = GlyphList.AdobeGlyphList.UnicodeCodePointToName(c);
+            return WinAnsiEncoding.Instance.NameToCodeMap.TryGetValue(name, out var code) && Helvetica.CharacterMetrics.TryGetValue(name, out var metric)
+                ? ((byte)code, metric.Width.X * FontSize / 1000) : null;
         }
     }
 }
