@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using ImapBackupTool.Common.Models;
 using ImapBackupTool.Core.Licensing;
 using ImapBackupTool.Core.Services;
+using ImapBackupTool.Tests.Support;
 using ImapBackupTool.UI;
 using Newtonsoft.Json;
 using Xunit;
@@ -30,7 +31,7 @@ namespace ImapBackupTool.Tests
             Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME"));
             Directory.CreateDirectory(AppSettings.ConfigFolder);
             File.Delete(LicenseFile);
-            var port = FreePort();
+            var port = DovecotServer.FreePort();
             _server = Process.Start(new ProcessStartInfo("python3")
             {
                 ArgumentList = { Path.Combine(RepoRoot(), "stubs", "license_server.py"), port.ToString() },
@@ -91,7 +92,7 @@ namespace ImapBackupTool.Tests
         [Fact]
         public async Task UnreachableServer_FailsWithMessage_KeepsStoredLicenceButNotActivated()
         {
-            Environment.SetEnvironmentVariable(LicenseService.ServerUrlVariable, "http://127.0.0.1:" + FreePort());
+            Environment.SetEnvironmentVariable(LicenseService.ServerUrlVariable, "http://127.0.0.1:" + DovecotServer.FreePort());
 
             var result = await LicenseService.Shared.ActivateAsync("ABCD-EFGH-IJKL-MNOP");
             Assert.True(result.IsFailure);
@@ -130,15 +131,6 @@ namespace ImapBackupTool.Tests
             };
             Assert.True(license.IsValid);
             File.WriteAllText(LicenseFile, JsonConvert.SerializeObject(license));
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         private static void WaitForPort(int port)

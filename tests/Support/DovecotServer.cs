@@ -155,7 +155,8 @@ namespace ImapBackupTool.Tests.Support
             File.WriteAllText(Path.Combine(_dir, "key.pem"), rsa.ExportPkcs8PrivateKeyPem());
         }
 
-        private static int FreePort()
+        /// <summary>A loopback port nothing listens on now; the licence server stand-in takes one too.</summary>
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
