@@ -152,6 +152,8 @@ namespace ImapBackupTool.Tests
             // The emoji comes first in INBOX, so the rest of the folder follows it.
             await store.AddAsync("INBOX", Message("Grüße – Résumé 😀", new DateTime(2024, 2, 28),
                 new BodyBuilder { TextBody = "Schöne Grüße aus Köln: äàñçøå" }));
+            await store.AddAsync("INBOX", Message("Total", new DateTime(2024, 2, 27),
+                new BodyBuilder { HtmlBody = "<p>Total:&nbsp;42&nbsp;EUR, co&shy;operation</p>" }));
             var longBody = string.Join("\n", Enumerable.Range(1, 120).Select(i => "Line " + i + " " + new string('w', 150)));
             await store.AddAsync("INBOX", Message("Long", new DateTime(2024, 3, 3), new BodyBuilder { TextBody = longBody }));
 
@@ -164,6 +166,7 @@ namespace ImapBackupTool.Tests
                 var text = string.Concat(inbox.GetPages().Select(p => p.Text));
                 Assert.Contains("Subject: Grüße – Résumé ?", text);
                 Assert.Contains("Schöne Grüße aus Köln: äàñçøå", text);
+                Assert.Contains("Total: 42 EUR, cooperation", text);
                 Assert.Contains("Subject: Report attached", text);
                 Assert.Contains("Please see the report.", text);
                 Assert.Contains("report.txt (17 bytes)", text);

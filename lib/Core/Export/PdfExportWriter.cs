@@ -136,7 +136,7 @@ namespace ImapBackupTool.Core.Export
 
         /// <summary>
         /// The line with every character WinAnsiEncoding has no code for replaced by its
-        /// unaccented letter or '?'.
+        /// unaccented letter or '?', and no-break spaces and soft hyphens as a reader sees them.
         /// </summary>
         private string Printable(string line)
         {
@@ -145,7 +145,10 @@ namespace ImapBackupTool.Core.Export
             {
                 if (c == '\t')
                     sb.Append("    ");
-                else if (char.IsLowSurrogate(c))
+                // A no-break space is drawn as a space; a soft hyphen only marks where a word may break.
+                else if (c == '\u00A0')
+                    sb.Append(' ');
+                else if (char.IsLowSurrogate(c) || c == '\u00AD')
                     continue;
                 // Nothing beyond the BMP, such as an emoji, is in the encoding.
                 else if (char.IsHighSurrogate(c))
