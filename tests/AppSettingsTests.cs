@@ -93,6 +93,19 @@ namespace ImapBackupTool.Tests
         }
 
         [Fact]
+        public void ALockedLegacyFileLeavesTheSettingsLoadableAndIsCopiedOnTheNextLoad()
+        {
+            var legacySettings = Path.Combine(AppSettings.LegacyApplicationFolder, "Config", "settings.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(legacySettings));
+            File.WriteAllText(legacySettings, "{ \"UseCompression\": true }");
+
+            using (new FileStream(legacySettings, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.False(AppSettingsService.Instance.Load().UseCompression);
+
+            Assert.True(AppSettingsService.Instance.Load().UseCompression);
+        }
+
+        [Fact]
         public void DarkWithoutAKeyPathSettingLoadsAsLight()
         {
             Directory.CreateDirectory(AppSettings.ConfigFolder);

@@ -56,8 +56,16 @@ namespace ImapBackupTool.UI.Services
         public AppSettings Load()
         {
             // Legacy data is copied before reading so a first run after the upgrade finds the
-            // migrated settings.json instead of falling through to defaults.
-            MigrateLegacyApplicationData();
+            // migrated settings.json instead of falling through to defaults. A copy that fails,
+            // e.g. on a locked file, leaves the marker unwritten and is retried on the next load.
+            try
+            {
+                MigrateLegacyApplicationData();
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                AppLogger.Warning("Legacy application data could not be copied; it is tried again on the next load.", ex);
+            }
 
             var settingsPath = AppSettings.SettingsFilePath;
             var backupPath = settingsPath + ".bak";

@@ -168,6 +168,13 @@ namespace ImapBackupTool.UI.Views
             _backupMode = mode;
             _params = paramsList[0];
 
+            // The rows and parallel slots are rebuilt from this list, as in StartMultipleBackup;
+            // ResetProgressPanel below sets each row to Pending.
+            _accountPercentages = new double[paramsList.Count];
+            _accountItems.Clear();
+            foreach (var p in paramsList)
+                _accountItems.Add(new AccountProgressItem { Email = p.Email });
+
             MultiAccountCard.Visibility = Visibility.Visible;
             SetBackupModeSelector(mode);
             TbActiveAccount.Text = $"{paramsList.Count} accounts queued";
@@ -432,8 +439,8 @@ namespace ImapBackupTool.UI.Views
             else
             {
                 _isPaused = true;
-                // Wait(0) takes the slot without blocking the UI thread. Later progress callbacks
-                // then wait in WaitAsync until Resume or Stop releases it.
+                // Wait(0) takes the slot without blocking the UI thread. The backup's next progress
+                // report then waits on its own thread until Resume or Stop releases it.
                 _pauseGate.Wait(0);
                 BtnPauseResume.Content = "▶ Resume";
                 TbStatusMessage.Text = "Paused. Click Resume to continue.";
@@ -466,19 +473,10 @@ namespace ImapBackupTool.UI.Views
                 SelectedFolders = _params.SelectedFolderNames ?? new List<string>()
             };
 
-            // Each update waits for the pause gate and then releases it at once. It only passes
-            // through the gate while not paused, and never keeps the slot. The token lets a paused
-            // wait end when Stop is clicked.
-            var progress = new Progress<BackupProgressInfo>(async update =>
-            {
-                try
-                {
-                    await _pauseGate.WaitAsync(token);
-                    _pauseGate.Release();
-                    OnProgressUpdate(update);
-                }
-                catch (OperationCanceledException) { }
-            });
+            // Each update waits for the pause gate on the backup's own thread and then releases
+            // it at once, so a pause holds the download itself. The token lets a paused wait end
+            // when Stop is clicked.
+            var progress = new PauseGatedProgress(update => OnProgressUpdate(update), _pauseGate, token);
 
             // ConfigureAwait(false) means later code may run off the UI thread. Because of that,
             // every control update below goes through the Dispatcher.
@@ -652,8 +650,16 @@ namespace ImapBackupTool.UI.Views
             SemaphoreSlim accountGate)
         {
             // WaitAsync takes the token, so accounts still waiting for a slot stop at once on
-            // cancel and land in the OperationCanceledException catch as "Cancelled".
-            await accountGate.WaitAsync(token).ConfigureAwait(false);
+            // cancel and are marked "Cancelled" here, and the queue summary is still drawn.
+            try
+            {
+                await accountGate.WaitAsync(token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                await SetAccountStatusAsync(index, "Cancelled", "#FF9E9E9E", 0, "Cancelled");
+                return;
+            }
             try
             {
                 await RunSingleAccountInMultiModeAsync(index, p, appSettings, token, _allParams.Count).ConfigureAwait(false);
@@ -777,8 +783,18 @@ namespace ImapBackupTool.UI.Views
                             // No export needed — mark skipped without running the format conversion
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                MarkSequentialAccountSkipped(index, totalAccounts,
-                                    "No new emails downloaded — export skipped.");
+                                // A parallel run fills this account's slot of the average instead
+                                // of drawing the sequential queue percent over the shared bar.
+                                if (_backupMode == MultiBackupMode.Sequential)
+                                    MarkSequentialAccountSkipped(index, totalAccounts,
+                                        "No new emails downloaded — export skipped.");
+                                else if (_accountPercentages != null && index < _accountPercentages.Length)
+                                {
+                                    _accountPercentages[index] = 100;
+                                    var overall = (int)_accountPercentages.Average();
+                                    SetProgressBar(overall);
+                                    TbPercent.Text = $"{overall}%";
+                                }
                                 SetAccountStatusSync(index, "Skipped", "#FF9E9E9E", 100,
                                     "No new emails downloaded — export skipped.");
                             });
@@ -1347,6 +1363,38 @@ namespace ImapBackupTool.UI.Views
             else if (ActualWidth > 80)
                 trackWidth = ActualWidth - 80;
             ProgressFill.Width = Math.Max(0, trackWidth * percent / 100.0);
+        }
+
+        /// <summary>
+        /// Passes an update on to the UI only while the pause gate is open. BackupService reports
+        /// from its own thread, so waiting here holds the download while paused, and no updates
+        /// pile up to replay on resume.
+        /// </summary>
+        private sealed class PauseGatedProgress : Progress<BackupProgressInfo>
+        {
+            private readonly SemaphoreSlim _gate;
+            private readonly CancellationToken _token;
+
+            public PauseGatedProgress(Action<BackupProgressInfo> handler, SemaphoreSlim gate, CancellationToken token)
+                : base(handler)
+            {
+                _gate = gate;
+                _token = token;
+            }
+
+            protected override void OnReport(BackupProgressInfo value)
+            {
+                try
+                {
+                    _gate.Wait(_token);
+                    _gate.Release();
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
+                base.OnReport(value);
+            }
         }
 
         private static ExportFormat ParseFormat(string format)

@@ -37,6 +37,8 @@ namespace ImapBackupTool.UI.Views
         private readonly ImapConnectionTestService _connectionTestService;
         private readonly ObservableCollection<FolderCheckItem> _folders = new ObservableCollection<FolderCheckItem>();
         private List<ImapBackupTool.Common.Models.FolderItem> _cachedServerFolders;
+        /// <summary>The address whose connection test loaded _cachedServerFolders.</summary>
+        private string _cachedServerFoldersEmail;
         private bool _suppressSuggestionUpdate;
         private bool _emailEntryComplete;
         private bool _openSuggestionsOnFocus;
@@ -1985,6 +1987,10 @@ namespace ImapBackupTool.UI.Views
                 return false;
             }
 
+            // The cached folders belong to the address that was tested; another address typed since
+            // then gets none, and step 2 loads its own.
+            var cachedFolders = string.Equals(_cachedServerFoldersEmail, email, StringComparison.OrdinalIgnoreCase)
+                ? _cachedServerFolders : null;
             entry = new WizardAccountEntry
             {
                 Email = email,
@@ -1992,9 +1998,9 @@ namespace ImapBackupTool.UI.Views
                 ImapHost = host,
                 Port = port,
                 UseSsl = CbSsl.IsChecked == true,
-                CachedFolders = _cachedServerFolders?.ToList() ?? new List<ImapBackupTool.Common.Models.FolderItem>(),
+                CachedFolders = cachedFolders?.ToList() ?? new List<ImapBackupTool.Common.Models.FolderItem>(),
                 Folders = new ObservableCollection<FolderCheckItem>(
-                    _cachedServerFolders != null ? CreateFolderCheckItems(_cachedServerFolders) : Enumerable.Empty<FolderCheckItem>())
+                    cachedFolders != null ? CreateFolderCheckItems(cachedFolders) : Enumerable.Empty<FolderCheckItem>())
             };
             return true;
         }
@@ -2017,10 +2023,11 @@ namespace ImapBackupTool.UI.Views
                 a.Email.Equals(entry.Email, StringComparison.OrdinalIgnoreCase));
 
             // Re-adding a queued email (compared without case) replaces the entry in place. It
-            // keeps the old destination, and keeps the old folders when the new entry has none.
+            // keeps the old destination, and keeps the old folders, with the user's ticks,
+            // whenever it has some.
             if (index >= 0)
             {
-                if (entry.Folders.Count == 0 && _wizardAccounts[index].Folders.Count > 0)
+                if (_wizardAccounts[index].Folders.Count > 0)
                 {
                     entry.CachedFolders = _wizardAccounts[index].CachedFolders;
                     entry.Folders = _wizardAccounts[index].Folders;
@@ -2108,6 +2115,7 @@ namespace ImapBackupTool.UI.Views
                 // Caching the folders here lets TryAddAccountFromForm fill in step 2 without a
                 // second server load.
                 _cachedServerFolders = result.Value;
+                _cachedServerFoldersEmail = email;
                 RememberEmail(email);
                 // A failure to store the password only warns; the connection still counts as
                 // successful.

@@ -42,8 +42,11 @@ namespace ImapBackupTool.UI.Views
                 throw new ArgumentNullException(nameof(options));
 
             // Only one merge runs at a time. A second call while running is ignored, not queued.
+            // The flag is set before the licence load is awaited, so a call during that wait is
+            // ignored too.
             if (_isRunning)
                 return;
+            _isRunning = true;
 
             // The license is loaded before the message cap is set, so the cap follows the current
             // activation state. ConfigureAwait(true) keeps the rest of this method on the UI
@@ -68,7 +71,6 @@ namespace ImapBackupTool.UI.Views
             // CancelMerge can still reach it until then.
             _cts?.Dispose();
             _cts = new CancellationTokenSource();
-            _isRunning = true;
             _elapsed.Restart();
             _elapsedTimer.Start();
 
@@ -136,6 +138,8 @@ namespace ImapBackupTool.UI.Views
             }
 
             _isRunning = false;
+            // A merge with no expected total left the bar spinning; it stops with the run.
+            MergeProgressBar.IsIndeterminate = false;
             _elapsed.Stop();
             _elapsedTimer.Stop();
             UpdateElapsedTime();
@@ -271,9 +275,9 @@ namespace ImapBackupTool.UI.Views
         private void UpdateElapsedTime()
         {
             var e = _elapsed.Elapsed;
-            // From 100 hours on, the hours are written as a whole number, because the "hh" format
+            // From 24 hours on, the hours are written as a whole number, because the "hh" format
             // wraps at 24. For example, 125h 3m 9s shows as 125:03:09.
-            TbTimeTaken.Text = e.TotalHours >= 100
+            TbTimeTaken.Text = e.TotalHours >= 24
                 ? $"{(int)e.TotalHours}:{e.Minutes:00}:{e.Seconds:00}"
                 : e.ToString("hh\\:mm\\:ss");
         }

@@ -467,19 +467,18 @@ namespace ImapBackupTool.UI.Views
                     e.Cancel = true;
                     return;
                 }
-
-                // User confirmed — cancel the background merge before exiting.
-                if (mergeRunning)
-                    _mergeProgressView!.CancelMerge();
             }
 
             // Show the exit confirmation dialog.
             var dlg = new ExitConfirmDialog { Owner = this };
             // The exit confirmation is always shown, also after the in-progress warning was
-            // accepted. Declining it keeps the window open.
+            // accepted. Declining it keeps the window open, and a running merge goes on.
             dlg.ShowDialog();
             if (!dlg.ShouldExit)
                 e.Cancel = true;
+            // User confirmed both — cancel the background merge before exiting.
+            else if (mergeRunning)
+                _mergeProgressView!.CancelMerge();
         }
     }
 }

@@ -132,8 +132,8 @@ namespace ImapBackupTool.UI.Views
                     if (saveResult.IsFailure)
                         MessageBox.Show("The connection succeeded, but the password could not be remembered.\n\n" + saveResult.ErrorMessage,
                             "Password Not Saved", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    // Recorded before RememberDestination sets the email text, so the TextChanged
-                    // it fires does not reload the password.
+                    // Recorded before RememberDestination, which may set the email text, so a
+                    // TextChanged it fires does not reload the password.
                     _passwordAccountId = endpoint.Email.Trim().ToLowerInvariant();
                     RememberDestination(endpoint.Email);
 
@@ -301,7 +301,10 @@ namespace ImapBackupTool.UI.Views
                 foreach (var removedEmail in existing.Where(item => !updated.Contains(item, StringComparer.OrdinalIgnoreCase)))
                     CredentialStore.DeletePassword(removedEmail);
 
-                TbDestinationEmail.Text = email;
+                // An address that differs only in case or spaces stays as typed, so no TextChanged
+                // clears the test just passed or refills the server fields.
+                if (!string.Equals(TbDestinationEmail.Text?.Trim(), email, StringComparison.OrdinalIgnoreCase))
+                    TbDestinationEmail.Text = email;
             }
             catch (Exception ex)
             {

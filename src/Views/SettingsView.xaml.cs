@@ -283,7 +283,11 @@ namespace ImapBackupTool.UI.Views
                 LoadSettings();
                 ThemeManager.Apply(Common.Models.AppSettings.Default.Theme);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Could not reset settings:\n{ex.Message}", "Reset Failed",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         /// <summary>
