@@ -388,9 +388,9 @@ namespace ImapBackupTool.UI.Views
             ApplyFreeEditionUiRules();
             _wizardStep = step;
 
-            StepsPanel12.Visibility = step == 1 ? Visibility.Visible : Visibility.Collapsed;
-            StepPanel3.Visibility = step == 2 ? Visibility.Visible : Visibility.Collapsed;
-            StepPanel4.Visibility = step == 3 ? Visibility.Visible : Visibility.Collapsed;
+            StepPanel1.Visibility = step == 1 ? Visibility.Visible : Visibility.Collapsed;
+            StepPanel2.Visibility = step == 2 ? Visibility.Visible : Visibility.Collapsed;
+            StepPanel3.Visibility = step == 3 ? Visibility.Visible : Visibility.Collapsed;
 
             // Back on all pages; Next on all but step 3
             BtnWizardBack.Visibility = Visibility.Visible;
