@@ -685,10 +685,9 @@ namespace ImapBackupTool.UI.Views
             int totalAccounts)
         {
             await SetAccountStatusAsync(index, "Running", "#FF1E88E5", 0, "Connecting…");
-            // The index and epoch are captured when the account starts. Updates that arrive after
-            // the dashboard has moved to another account, or after the queue finished, are dropped
-            // by ShouldApplySequentialDashboardUpdate.
-            var dashboardAccountIndex = index;
+            // The epoch is captured when the account starts. Updates that arrive after the
+            // dashboard has moved to another account, or after the queue finished, are dropped by
+            // ShouldApplySequentialDashboardUpdate.
             var progressEpoch = Volatile.Read(ref _progressEpoch);
             try
             {
@@ -719,7 +718,7 @@ namespace ImapBackupTool.UI.Views
                 {
                     Application.Current.Dispatcher.InvokeAsync(() =>
                     {
-                        if (!ShouldApplySequentialDashboardUpdate(dashboardAccountIndex, progressEpoch))
+                        if (!ShouldApplySequentialDashboardUpdate(index, progressEpoch))
                             return;
 
                         SetAccountStatusSync(index, "Running", "#FF1E88E5", update.PercentComplete,
@@ -736,7 +735,7 @@ namespace ImapBackupTool.UI.Views
                             var backupPercent = MapBackupPercentToDisplay(update.PercentComplete);
                             OnProgressUpdate(update,
                                 CalculateMultiAccountPercent(index, totalAccounts, backupPercent),
-                                null, dashboardAccountIndex, progressEpoch);
+                                null, index, progressEpoch);
                             return;
                         }
 
@@ -1086,11 +1085,10 @@ namespace ImapBackupTool.UI.Views
             // The epoch is captured when the reporter is created, so export updates from an
             // account the sequential dashboard has moved past are dropped.
             var exportEpoch = Volatile.Read(ref _progressEpoch);
-            var exportAccountIndex = multiAccountIndex;
             return new Progress<ExportProgressInfo>(ep =>
             {
                 Application.Current.Dispatcher.InvokeAsync(() =>
-                    ApplyExportProgressUpdate(ep, exportAccountIndex, multiAccountTotal, exportEpoch));
+                    ApplyExportProgressUpdate(ep, multiAccountIndex, multiAccountTotal, exportEpoch));
             });
         }
 

@@ -415,7 +415,7 @@ namespace ImapBackupTool.UI.Views
                 ? "Choose which mailbox folders to save."
                 : "Choose which mailbox folders to copy to the destination account.");
             TbFolderSelectionHint.Text = (isBackup && IsFreeEdition)
-                ? $"ℹ  Free edition automatically backs up up to {10} emails from every available folder."
+                ? $"ℹ  Free edition automatically backs up up to {CommercialModePolicy.FreeEditionEmailsPerFolder} emails from every available folder."
                 : (isBackup
                 ? "ℹ  Select at least one folder to back up. Use Load from Server to refresh the list."
                 : "ℹ  Select at least one folder to merge. Use Load from Server to refresh the list.");
@@ -1276,7 +1276,6 @@ namespace ImapBackupTool.UI.Views
                 return;
 
             SaveCurrentDestinationPath();
-            // Uses the 'is not' pattern, which needs C# 9 or later.
             if (CbDestinationEmail.SelectedItem is not WizardAccountEntry account)
                 return;
 

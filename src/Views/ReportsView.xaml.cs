@@ -29,11 +29,9 @@ namespace ImapBackupTool.UI.Views
         {
             InitializeComponent();
             _db = new DatabaseService();
+            // The load runs on every Loaded event, for example each time the view is shown again.
             Loaded += async (s, e) =>
             {
-                // Removes a new empty lambda, not this handler, so the load runs on every Loaded
-                // event, for example each time the view is shown again.
-                Loaded -= (s2, e2) => { };
                 await LoadReportsAsync();
             };
         }
