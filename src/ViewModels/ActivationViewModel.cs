@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using ImapBackupTool.Common.Models;
 
 namespace ImapBackupTool.UI.ViewModels;

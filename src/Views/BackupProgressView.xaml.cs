@@ -287,7 +287,7 @@ namespace ImapBackupTool.UI.Views
             if (string.IsNullOrWhiteSpace(fullPath)) return fullPath;
 
             // Strip common prefixes like [Gmail]/ or [iCloud]/
-            var stripped = System.Text.RegularExpressions.Regex.Replace(
+            var stripped = Regex.Replace(
                 fullPath, @"^\[[^\]]+\]/", string.Empty);
 
             // Take only the last segment of the path

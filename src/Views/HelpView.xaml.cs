@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using ImapBackupTool.UI.Views;
 using ImapBackupTool.Common.Helpers;
 
 namespace ImapBackupTool.UI.Views

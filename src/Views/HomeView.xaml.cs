@@ -36,7 +36,7 @@ namespace ImapBackupTool.UI.Views
         private bool _isLoaded;
         private readonly ImapConnectionTestService _connectionTestService;
         private readonly ObservableCollection<FolderCheckItem> _folders = new ObservableCollection<FolderCheckItem>();
-        private List<ImapBackupTool.Common.Models.FolderItem> _cachedServerFolders;
+        private List<FolderItem> _cachedServerFolders;
         /// <summary>The address whose connection test loaded _cachedServerFolders.</summary>
         private string _cachedServerFoldersEmail;
         private bool _suppressSuggestionUpdate;
@@ -521,13 +521,13 @@ namespace ImapBackupTool.UI.Views
         /// </summary>
         private void ApplyLoadedFolders(
             WizardAccountEntry account,
-            System.Collections.Generic.IList<ImapBackupTool.Common.Models.FolderItem> serverFolders)
+            IList<FolderItem> serverFolders)
         {
             if (account == null)
                 return;
 
             // A null result becomes an empty list, so later Count and Sum calls never see null.
-            account.CachedFolders = serverFolders?.ToList() ?? new List<ImapBackupTool.Common.Models.FolderItem>();
+            account.CachedFolders = serverFolders?.ToList() ?? new List<FolderItem>();
             account.Folders.Clear();
             foreach (var item in CreateFolderCheckItems(account.CachedFolders))
                 account.Folders.Add(item);
@@ -557,7 +557,7 @@ namespace ImapBackupTool.UI.Views
         /// the free edition.
         /// </summary>
         private IEnumerable<FolderCheckItem> CreateFolderCheckItems(
-            IEnumerable<ImapBackupTool.Common.Models.FolderItem> serverFolders)
+            IEnumerable<FolderItem> serverFolders)
         {
             foreach (var item in serverFolders)
             {
@@ -642,7 +642,7 @@ namespace ImapBackupTool.UI.Views
             if (string.IsNullOrWhiteSpace(fullPath))
                 return fullPath;
 
-            var name = System.Text.RegularExpressions.Regex.Replace(fullPath, @"^\[[^\]]+\]/", string.Empty);
+            var name = Regex.Replace(fullPath, @"^\[[^\]]+\]/", string.Empty);
             var lastSlash = name.LastIndexOf('/');
             if (lastSlash >= 0)
                 name = name.Substring(lastSlash + 1);
@@ -1997,7 +1997,7 @@ namespace ImapBackupTool.UI.Views
                 ImapHost = host,
                 Port = port,
                 UseSsl = CbSsl.IsChecked == true,
-                CachedFolders = cachedFolders?.ToList() ?? new List<ImapBackupTool.Common.Models.FolderItem>(),
+                CachedFolders = cachedFolders?.ToList() ?? new List<FolderItem>(),
                 Folders = new ObservableCollection<FolderCheckItem>(
                     cachedFolders != null ? CreateFolderCheckItems(cachedFolders) : Enumerable.Empty<FolderCheckItem>())
             };

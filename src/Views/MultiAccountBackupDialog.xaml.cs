@@ -8,7 +8,6 @@ using ImapBackupTool.Storage;
 using ImapBackupTool.UI.Services;
 using MessageBox = System.Windows.MessageBox;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
-using DialogResult = System.Windows.Forms.DialogResult;
 
 namespace ImapBackupTool.UI.Views
 {
