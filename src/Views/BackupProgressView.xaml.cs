@@ -499,7 +499,6 @@ namespace ImapBackupTool.UI.Views
                 // The cancel state is captured right after the pass returns, so the stop message
                 // reflects why this pass ended.
                 var wasCancelled = token.IsCancellationRequested;
-                var emlAccountId = options.AccountId;
 
                 if (result.IsSuccess)
                 {
@@ -508,7 +507,7 @@ namespace ImapBackupTool.UI.Views
 
                     // Export
                     var exportResult = await RunMailboxExportAsync(
-                        storage, db, emlAccountId, fmt, token).ConfigureAwait(false);
+                        storage, db, options.AccountId, fmt, token).ConfigureAwait(false);
 
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {
@@ -529,7 +528,7 @@ namespace ImapBackupTool.UI.Views
 
                     // The pass stopped, but anything already downloaded is still on disk and
                     // is exported so the user's partial backup is not lost.
-                    var emlRoot = storage.GetEmailsRoot(emlAccountId);
+                    var emlRoot = storage.GetEmailsRoot(options.AccountId);
                     // The "*.eml*" pattern also matches names with a further extension after
                     // ".eml". Only files already on disk decide whether a partial export is worth
                     // running.
@@ -546,7 +545,7 @@ namespace ImapBackupTool.UI.Views
                         using (var exportCts = wasCancelled ? new CancellationTokenSource() : CancellationTokenSource.CreateLinkedTokenSource(token))
                         {
                             var exportResult = await RunMailboxExportAsync(
-                                storage, db, emlAccountId, fmt, exportCts.Token).ConfigureAwait(false);
+                                storage, db, options.AccountId, fmt, exportCts.Token).ConfigureAwait(false);
 
                             await Application.Current.Dispatcher.InvokeAsync(() =>
                             {
